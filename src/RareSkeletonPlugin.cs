@@ -822,9 +822,7 @@ namespace RareSkeletonMod
         private void AnimateAndMove()
         {
             _animTimer += Time.unscaledDeltaTime;
-            // A run ends at whichever comes first: the last sprite frame or the far screen edge.
-            // With 14 frames at 24 FPS, the frames run out after about 0.58 s, when the skeleton
-            // has moved about 146 px at 250 px/s.
+            // The frames loop until the run ends a full sprite width past the far screen edge.
             if (_animTimer >= (1f / _animationFPS.Value))
             {
                 // Resetting to zero instead of subtracting drops the overshoot, so the shown frame
@@ -832,11 +830,7 @@ namespace RareSkeletonMod
                 _animTimer = 0f;
                 _currentFrame++;
                 if (_currentFrame >= _frames.Length)
-                {
-                    _isRunning = false;
-                    _skeletonImage.enabled = false;
-                    return;
-                }
+                    _currentFrame = 0;
                 _skeletonImage.sprite = _frames[_currentFrame];
             }
 
