@@ -50,8 +50,7 @@ namespace RareSkeletonHost
             Assembly assembly = new AssemblyLoadContext(path).LoadFromAssemblyPath(path);
             foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             {
-                var go = new GameObject(type.Name);
-                Object.DontDestroyOnLoad(go);
+                GameObject go = Kept(type.Name);
                 go.AddComponent(type);
                 Plugins.Add(go);
             }
