@@ -66,14 +66,16 @@ namespace RareSkeletonTests
             Assert.Equal(1.05f, distance - Umbrella.transform.position.magnitude, 3);
         }
 
-        [Fact]
-        public void OnContactHeHitsAndIsPushed12UnitsAway()
+        [Theory]
+        [InlineData("", 25f)]
+        [InlineData("[Umbrella Man]\nHitDamage = 0", 100f)]
+        public void OnContactHeHitsAndIsPushed12UnitsAway(string config, float health)
         {
-            StartChase();
+            StartChase(config);
             PlaceBeside(1f);
             Vector3 at = Umbrella.transform.position;
             Run("frames 1");
-            Assert.Equal(25f, Health);
+            Assert.Equal(health, Health);
             Assert.Contains("windchime4.wav at volume 0.80", AudioLines);
             Assert.Equal(at.x + 0.07f - 12f, Umbrella.transform.position.x, 3);
             Assert.Equal(at.z, Umbrella.transform.position.z, 3);
@@ -91,18 +93,6 @@ namespace RareSkeletonTests
                 health.Add(Health);
             }
             Assert.Equal(new[] { 25f, 25f, 25f, 1f, 1f }, health);
-        }
-
-        [Fact]
-        public void AtZeroDamageAHitOnlyPushes()
-        {
-            StartChase("[Umbrella Man]\nHitDamage = 0");
-            PlaceBeside(1f);
-            Vector3 at = Umbrella.transform.position;
-            Run("frames 1");
-            Assert.Equal(100f, Health);
-            Assert.Contains("windchime4.wav at volume 0.80", AudioLines);
-            Assert.Equal(at.x + 0.07f - 12f, Umbrella.transform.position.x, 3);
         }
 
         [Fact]
