@@ -653,7 +653,7 @@ namespace RareSkeletonMod
             }
 
             // Proximity chime check
-            if (!_playedNearChimeThisChase && dist <= RareSkeletonPlugin.ProximityRadius)
+            if (!_playedNearChimeThisChase && dist <= ProximityRadius)
             {
                 // The chime plays once per chase, and SpawnUmbrellaMan clears the flag. A spawn
                 // always starts 42 units away horizontally, outside the 18-unit radius, so the
