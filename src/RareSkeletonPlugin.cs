@@ -315,10 +315,10 @@ namespace RareSkeletonMod
 
             // Set up a cutout shader, falling back to the default sprite shader
             Shader billboardShader = Shader.Find("Unlit/Transparent Cutout");
-            // Either shader may lack _Cutoff or _Cull, hence the HasProperty checks.
             if (billboardShader == null) billboardShader = Shader.Find("Sprites/Default");
 
             _umbrellaMat = new Material(billboardShader);
+            // Either shader may lack _Cutoff or _Cull, hence the HasProperty checks.
             if (_umbrellaMat.HasProperty("_Cutoff"))
             {
                 // Pixels with alpha below 0.1 are discarded.
